@@ -46,7 +46,15 @@ namespace UserInstallRemover
                         //We could not find any errors for the uninstall statis, however all of
                         //the files are likely still there. Lets delete now.
                         //User Data will still be contained in C:\users\$USERNAME$\AppData\Roaming\MBX
-                        Directory.Delete(Path.GetDirectoryName(old_previous_install_uninstaller_path), true);
+                        try
+                        {
+                            Directory.Delete(Path.GetDirectoryName(old_previous_install_uninstaller_path), true);
+                        }
+                        catch (Exception ex)
+                        {
+                            //we failed to delete part of the install folder
+                            Console.WriteLine("Failed to delete directory " + Path.GetDirectoryName(old_previous_install_uninstaller_path) + ": " + ex.Message);
+                        }
                     }
                 }
 
@@ -59,7 +67,8 @@ namespace UserInstallRemover
                     Console.WriteLine("New user install found at " + new_previous_install_uninstaller_path);
                     var uninstaller_arguments = new System.Diagnostics.ProcessStartInfo();
                     uninstaller_arguments.FileName = new_previous_install_uninstaller_path;
-                    uninstaller_arguments.Arguments = "/S"; //Their NSIS Uninstaller uses /S to signify no UI
+                    //Their NSIS Uninstaller uses /S to signify no UI, and _?= (last, unquoted) to run in place so that we wait for it to finish
+                    uninstaller_arguments.Arguments = "/S _?=" + Path.GetDirectoryName(new_previous_install_uninstaller_path);
                     int uninstall_exit_code;
                     using (var uninstall_process = System.Diagnostics.Process.Start(uninstaller_arguments))
                     {
@@ -73,7 +82,15 @@ namespace UserInstallRemover
                         //We could not find any errors for the uninstall statis, however all of
                         //the files are likely still there. Lets delete now.
                         //User Data will still be contained in C:\users\$USERNAME$\AppData\Roaming\MBX
-                        Directory.Delete(Path.GetDirectoryName(new_previous_install_uninstaller_path), true);
+                        try
+                        {
+                            Directory.Delete(Path.GetDirectoryName(new_previous_install_uninstaller_path), true);
+                        }
+                        catch (Exception ex)
+                        {
+                            //we failed to delete part of the install folder
+                            Console.WriteLine("Failed to delete directory " + Path.GetDirectoryName(new_previous_install_uninstaller_path) + ": " + ex.Message);
+                        }
                     }
                 }
 

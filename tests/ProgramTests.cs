@@ -92,7 +92,7 @@ namespace UserInstallRemover.Tests
 
             var output = Run("0", "SampleApp");
 
-            Assert.Contains("Uninstall SampleApp.exe /S", output);
+            Assert.Contains("Uninstall SampleApp.exe /S _?=" + Path.Combine("c:\\Users", "alice", Local, "Programs", "SampleApp") + "\n", output);
             Assert.False(Directory.Exists(At("alice", Local, "Programs", "SampleApp")));
         }
 
@@ -107,6 +107,21 @@ namespace UserInstallRemover.Tests
             Assert.Equal(2, output.Split("Uninstaller exit code: 1").Length - 1);
             Assert.True(File.Exists(At("alice", Local, "SampleApp", "Update.exe")));
             Assert.True(File.Exists(At("alice", Local, "Programs", "SampleApp", "Uninstall SampleApp.exe")));
+        }
+
+        [Fact]
+        public void UninstallerThatRemovedItsFolderDoesNotStopTheRun()
+        {
+            foreach (var uninstaller in new[] { At("alice", Local, "SampleApp", "Update.exe"), At("alice", Local, "Programs", "SampleApp", "Uninstall SampleApp.exe") })
+            {
+                Uninstaller(uninstaller);
+                File.WriteAllText(uninstaller, "#!/bin/sh\nrm -r \"$(dirname \"$0\")\"\n");
+            }
+
+            var output = Run("0", "SampleApp");
+
+            Assert.Equal(2, output.Split("Failed to delete directory").Length - 1);
+            Assert.EndsWith("Done" + Environment.NewLine, output);
         }
 
         [Fact]
