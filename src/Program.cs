@@ -25,8 +25,8 @@ namespace UserInstallRemover
 
                 //MBX 1.x
                 var app_previous_install_path = Path.Combine(user_path, "AppData\\Local\\");
-                var app_previous_install_directory = Path.Combine(appName, "Update.exe");
-                var old_previous_install_uninstaller_path = Path.Combine(app_previous_install_path, app_previous_install_directory);
+                var old_previous_install_uninstaller = Path.Combine(appName, "Update.exe");
+                var old_previous_install_uninstaller_path = Path.Combine(app_previous_install_path, old_previous_install_uninstaller);
                 if (File.Exists(old_previous_install_uninstaller_path))
                 {
                     Console.WriteLine("Old user install found at " + old_previous_install_uninstaller_path);
