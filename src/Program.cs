@@ -30,11 +30,11 @@ namespace UserInstallRemover
                 if (File.Exists(old_previous_install_uninstaller_path))
                 {
                     Console.WriteLine("Old user install found at " + old_previous_install_uninstaller_path);
-                    var uninstaller_arguments = new System.Diagnostics.ProcessStartInfo();
-                    uninstaller_arguments.FileName = old_previous_install_uninstaller_path;
-                    uninstaller_arguments.Arguments = "--uninstall";
+                    var uninstaller_start_info = new System.Diagnostics.ProcessStartInfo();
+                    uninstaller_start_info.FileName = old_previous_install_uninstaller_path;
+                    uninstaller_start_info.Arguments = "--uninstall";
                     int uninstall_exit_code;
-                    using (var uninstall_process = System.Diagnostics.Process.Start(uninstaller_arguments))
+                    using (var uninstall_process = System.Diagnostics.Process.Start(uninstaller_start_info))
                     {
                         uninstall_process.WaitForExit();
                         uninstall_exit_code = uninstall_process.ExitCode;
@@ -65,12 +65,12 @@ namespace UserInstallRemover
                 if (File.Exists(new_previous_install_uninstaller_path))
                 {
                     Console.WriteLine("New user install found at " + new_previous_install_uninstaller_path);
-                    var uninstaller_arguments = new System.Diagnostics.ProcessStartInfo();
-                    uninstaller_arguments.FileName = new_previous_install_uninstaller_path;
+                    var uninstaller_start_info = new System.Diagnostics.ProcessStartInfo();
+                    uninstaller_start_info.FileName = new_previous_install_uninstaller_path;
                     //Their NSIS Uninstaller uses /S to signify no UI, and _?= (last, unquoted) to run in place so that we wait for it to finish
-                    uninstaller_arguments.Arguments = "/S _?=" + Path.GetDirectoryName(new_previous_install_uninstaller_path);
+                    uninstaller_start_info.Arguments = "/S _?=" + Path.GetDirectoryName(new_previous_install_uninstaller_path);
                     int uninstall_exit_code;
-                    using (var uninstall_process = System.Diagnostics.Process.Start(uninstaller_arguments))
+                    using (var uninstall_process = System.Diagnostics.Process.Start(uninstaller_start_info))
                     {
                         uninstall_process.WaitForExit();
                         uninstall_exit_code = uninstall_process.ExitCode;
